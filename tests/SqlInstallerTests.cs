@@ -38,6 +38,7 @@ public class SqlInstallerTests
         InstallerStart.Main(new[] { "/dbname=TalraRen", "/mdf=" + dir + "2.mdf", "/ldf=" + dir + "sub/2.ldf" });
         Assert.Equal(new[] { "TalraRen", dir + "2.mdf", dir + "sub/2.ldf" }, Attached("TalraRen"));
         Assert.Contains("detached TalraRen", SqlServerStandIn.Output);
+        Directory.Delete(dir, true);
     }
 
     [Fact]
