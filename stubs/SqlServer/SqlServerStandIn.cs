@@ -144,17 +144,21 @@ public static class SqlServerStandIn
             MemoryStream value = new MemoryStream();
             if (max == 0xFFFF)
             {
-                for (p += 8; BitConverter.ToInt32(b, p) > 0; p += 4 + BitConverter.ToInt32(b, p))
-                    value.Write(b, p + 4, BitConverter.ToInt32(b, p));
+                p += 8;
+                for (int chunk; (chunk = BitConverter.ToInt32(b, p)) > 0; p += 4 + chunk)
+                    value.Write(b, p + 4, chunk);
                 p += 4;
             }
             else
             {
                 int length = BitConverter.ToUInt16(b, p);
                 p += 2;
+                // 0xFFFF is NULL, with no data after it.
                 if (length != 0xFFFF)
+                {
                     value.Write(b, p, length);
-                p += length & 0x7FFF;
+                    p += length;
+                }
             }
             values.Add(Encoding.Unicode.GetString(value.ToArray()));
         }
@@ -217,7 +221,8 @@ public static class SqlServerStandIn
 
     static int Find(string name)
     {
-        return Databases.FindIndex(d => d[0].Equals(name, StringComparison.OrdinalIgnoreCase));
+        lock (Databases)
+            return Databases.FindIndex(d => d[0].Equals(name, StringComparison.OrdinalIgnoreCase));
     }
 
     static void Print(string line)
