@@ -1,5 +1,6 @@
 using System;
 using System.Configuration.Install;
+using System.Data.SqlClient;
 using System.IO;
 using Xunit;
 
@@ -38,6 +39,13 @@ public class SqlInstallerTests
         InstallerStart.Main(new[] { "/dbname=TalraRen", "/mdf=" + dir + "2.mdf", "/ldf=" + dir + "sub/2.ldf" });
         Assert.Equal(new[] { "TalraRen", dir + "2.mdf", dir + "sub/2.ldf" }, Attached("TalraRen"));
         Assert.Contains("detached TalraRen", SqlServerStandIn.Output);
+
+        // With TalraRen gone the grants cannot run, and that fails the install. Pools are cleared
+        // around it, as each real install is a process of its own.
+        InstallerStart.Main(new[] { "/u", "/dbname=TalraRen", "/removedir=" });
+        SqlConnection.ClearAllPools();
+        Assert.Throws<InstallException>(() => InstallerStart.Main(new[] { "/dbname=Other", "/mdf=" + dir + "1.mdf", "/ldf=" + dir + "1.ldf" }));
+        SqlConnection.ClearAllPools();
         Directory.Delete(dir, true);
     }
 

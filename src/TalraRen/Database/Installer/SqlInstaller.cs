@@ -62,10 +62,14 @@ namespace TalraRen.Database.Installer
             }
             try
             {
-                // AttachDatabase reports its own SQL errors in a message box, so GrantUsers still
-                // runs after a failed attach and the install is not failed.
+                // AttachDatabase shows its SQL errors in a message box and fails the install, so
+                // GrantUsers does not run after a failed attach.
                 AttachDatabase();
                 GrantUsers();
+            }
+            catch (InstallException)
+            {
+                throw;
             }
             catch (Exception exc)
             {
@@ -137,7 +141,7 @@ namespace TalraRen.Database.Installer
             try
             {
                 // The script is sent as one batch, so it cannot contain GO separators. Any failure
-                // here is silently ignored.
+                // here fails the install.
                 StreamReader f = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("TalraRen.Database.Installer.GrantUsers.sql"), Encoding.UTF8);
                 string createString = f.ReadToEnd();
 
@@ -150,7 +154,10 @@ namespace TalraRen.Database.Installer
                 conn.Close();
 
             }
-            catch { }
+            catch (Exception exc)
+            {
+                throw new InstallException(exc.Message, exc);
+            }
         }
 
         private bool DatabaseExists()
@@ -198,6 +205,7 @@ namespace TalraRen.Database.Installer
             catch (Exception ex)
             {
                 MessageBox.Show("Error when attaching database.\n" + ex.Message + "\n" + sql);
+                throw new InstallException(ex.Message, ex);
             }
             finally
             {
@@ -248,6 +256,7 @@ DEALLOCATE LoginCursor
             catch (Exception ex)
             {
                 MessageBox.Show("Error when detaching database.\n" + ex.Message);
+                throw new InstallException(ex.Message, ex);
             }
             finally
             {
