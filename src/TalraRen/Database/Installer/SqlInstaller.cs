@@ -144,14 +144,21 @@ namespace TalraRen.Database.Installer
                 // here fails the install.
                 StreamReader f = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("TalraRen.Database.Installer.GrantUsers.sql"), Encoding.UTF8);
                 string createString = f.ReadToEnd();
+                f.Close();
 
                 SqlConnection conn = new SqlConnection(talrarenConnection);
                 SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
                 conn.Open();
-                cmd.CommandText = createString;
-                cmd.ExecuteNonQuery();
-                conn.Close();
+                try
+                {
+                    cmd.CommandText = createString;
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    conn.Close();
+                }
 
             }
             catch (Exception exc)
@@ -173,8 +180,14 @@ namespace TalraRen.Database.Installer
             cmd.Parameters.AddWithValue("@name", (object)dBName ?? DBNull.Value);
             cmd.Connection = conn;
             conn.Open();
-            result = cmd.ExecuteScalar();
-            conn.Close();
+            try
+            {
+                result = cmd.ExecuteScalar();
+            }
+            finally
+            {
+                conn.Close();
+            }
             if (result == null || result is DBNull)
             {
                 return false;
