@@ -46,8 +46,7 @@ namespace TalraRen.Database.Installer
             // proceeds under the current account.
             ServiceAccount.ChangeLogonType("MSSQL$ELDATIX2005");
 
-            StringDictionary sDict = new StringDictionary();
-            sDict = Context.Parameters;
+            StringDictionary sDict = Context.Parameters;
             // Throws InstallException only when a key is absent; a present but empty value passes.
             ValidateParameters(sDict, new string[] { "dbname", "mdf", "ldf" });
             dBName = sDict["dbname"].ToString();
@@ -82,8 +81,7 @@ namespace TalraRen.Database.Installer
         {
             base.Uninstall(stateSaver);
 
-            StringDictionary sDict = new StringDictionary();
-            sDict = Context.Parameters;
+            StringDictionary sDict = Context.Parameters;
             ValidateParameters(sDict, new string[] { "dbname", "removedir" });
             dBName = sDict["dbname"].ToString();
             dBDir = sDict["removedir"].ToString();
