@@ -201,17 +201,17 @@ namespace TalraRen.Database.Installer
             string sql = "CREATE DATABASE [" + dBName.Replace("]", "]]") + "] ON ( FILENAME = N'" + dBMDF.Replace("'", "''") + "' ), " +
                 "( FILENAME = N'" + dBLDF.Replace("'", "''") + "' ) FOR ATTACH";
 
-            SqlCommand cmd2 = new SqlCommand(sql, new SqlConnection(masterConnection));
+            SqlCommand cmd = new SqlCommand(sql, new SqlConnection(masterConnection));
             // Allows up to 600 seconds instead of the 30-second default.
-            cmd2.CommandTimeout = 600;
+            cmd.CommandTimeout = 600;
 
             // Ensure the connection is open
-            if (cmd2.Connection.State != System.Data.ConnectionState.Open)
-                cmd2.Connection.Open();
+            if (cmd.Connection.State != System.Data.ConnectionState.Open)
+                cmd.Connection.Open();
 
             try
             {
-                cmd2.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -220,7 +220,7 @@ namespace TalraRen.Database.Installer
             }
             finally
             {
-                cmd2.Connection.Close();
+                cmd.Connection.Close();
             }
         }
 
