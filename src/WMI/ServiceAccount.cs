@@ -34,7 +34,7 @@ namespace WMI
 				RegistryKey localMachine = Registry.LocalMachine;
 				// A missing key makes OpenSubKey return null, and the dereference lands in the
 				// catch.
-				RegistryKey serviceNameKey = localMachine.OpenSubKey("SYSTEM\\\\CurrentControlSet\\\\Services\\\\" + servicename);
+				RegistryKey serviceNameKey = localMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + servicename);
 				return (string) serviceNameKey.GetValue("ObjectName");
 			}
 			catch 
